@@ -30,8 +30,7 @@ namespace DouDizhuMod.Engine
             // More than 20 cards can never form a combo.
             if (n > 20) return null;
 
-            // Counts are indexed by rank, and only ranks 3 to 17 are read. FromCnt maps rank 16 to
-            // card 52 and rank 17 to card 53.
+            // Counts are indexed by rank, and only ranks 3 to 17 are read.
             int[] cnt = new int[18];
             foreach (int c in list)
             {
@@ -72,15 +71,15 @@ namespace DouDizhuMod.Engine
                     int tri = RankWithCount(cnt, 3);
                     if (tri > 0 && RankWithCount(cnt, 2) > 0)
                         return Make(ComboType.TripleTwo, tri, 1, list);
-                    Combo st = TryStraight(cnt, n);
+                    Combo st = TryStraight(cnt, n, list);
                     if (st != null) return st;
                     return null;
                 }
                 default:
                 {
-                    Combo st = TryStraight(cnt, n);
+                    Combo st = TryStraight(cnt, n, list);
                     if (st != null) return st;
-                    Combo pst = TryPairStraight(cnt, n);
+                    Combo pst = TryPairStraight(cnt, n, list);
                     if (pst != null) return pst;
                     Combo ft = TryFourTwo(cnt, n, list);
                     if (ft != null) return ft;
@@ -129,7 +128,7 @@ namespace DouDizhuMod.Engine
             return 0;
         }
 
-        static Combo TryStraight(int[] cnt, int n)
+        static Combo TryStraight(int[] cnt, int n, List<int> list)
         {
             if (n < 5) return null;
             for (int r = 3; r <= 17; r++) if (cnt[r] > 1) return null;
@@ -145,12 +144,10 @@ namespace DouDizhuMod.Engine
             if (hi > 14) return null;
             if (hi - lo + 1 != n) return null;
             if (n < 5) return null;
-            // The returned Cards are rebuilt from the rank counts by FromCnt, not copied from the
-            // played ids, so suits can differ from the cards actually played.
-            return Make(ComboType.Straight, lo, n, FromCnt(cnt));
+            return Make(ComboType.Straight, lo, n, list);
         }
 
-        static Combo TryPairStraight(int[] cnt, int n)
+        static Combo TryPairStraight(int[] cnt, int n, List<int> list)
         {
             if (n < 6 || n % 2 != 0) return null;
             int len = n / 2;
@@ -164,8 +161,7 @@ namespace DouDizhuMod.Engine
             if (lo < 0) return null;
             if (hi > 14) return null;
             if (hi - lo + 1 != len) return null;
-            // As with straights, Cards comes from FromCnt rather than from the played list.
-            return Make(ComboType.PairStraight, lo, len, FromCnt(cnt));
+            return Make(ComboType.PairStraight, lo, len, list);
         }
 
         /// <summary>
@@ -248,21 +244,6 @@ namespace DouDizhuMod.Engine
                 }
             }
             return null;
-        }
-
-        static int[] FromCnt(int[] cnt)
-        {
-            var list = new List<int>();
-            for (int r = 3; r <= 17; r++)
-            {
-                int c = cnt[r];
-                if (c <= 0) continue;
-                if (r == 16) { list.Add(52); continue; }
-                if (r == 17) { list.Add(53); continue; }
-                // Suits are taken in order from 0, one card per copy of the rank.
-                for (int s = 0; s < 4 && c > 0; s++, c--) list.Add(DDZCards.IdOf(s, r));
-            }
-            return list.ToArray();
         }
 
         /// <summary>
