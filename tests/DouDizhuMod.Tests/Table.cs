@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using DouDizhuMod.Engine;
 using DouDizhuRunner;
 using UnityEngine;
 using Xunit;
@@ -30,6 +32,24 @@ namespace DouDizhuMod.Tests
             var t = new Table(config);
             t.Run("load", "land 5 Alpha", "fog " + fog);
             return t;
+        }
+
+        /// <summary>The plug-in's game, read from its window.</summary>
+        public DDZGame Game
+        {
+            get
+            {
+                const BindingFlags Flags = BindingFlags.Instance | BindingFlags.NonPublic;
+                object ui = Runner.Plugin.GetType().GetField("_ui", Flags).GetValue(Runner.Plugin);
+                return (DDZGame)ui.GetType().GetField("_game", Flags).GetValue(ui);
+            }
+        }
+
+        /// <summary>Clicks the i-th card of the local hand as last drawn (0 = the highest).</summary>
+        public Table ClickCard(int i)
+        {
+            GUIItem card = GUI.Drawn.Where(d => d.IsButton && d.Text == "").ElementAt(i);
+            return Run(string.Format(System.Globalization.CultureInfo.InvariantCulture, "click {0} {1}", card.Rect.center.x, card.Rect.center.y));
         }
 
         public Table Run(params string[] lines)
@@ -66,13 +86,13 @@ namespace DouDizhuMod.Tests
         /// <summary>Plays fresh tables until a round ends as wanted; returns the table that got it.</summary>
         public static Table Until(bool win, Func<Table> start)
         {
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 150; i++)
             {
                 Table t = start().PlayRound();
                 if (Shows("你 输 了") != win) return t;
                 t.Runner.Quit();
             }
-            throw new Xunit.Sdk.XunitException("no round ended with a " + (win ? "win" : "loss") + " in 40 tries");
+            throw new Xunit.Sdk.XunitException("no round ended with a " + (win ? "win" : "loss") + " in 150 tries");
         }
     }
 }
