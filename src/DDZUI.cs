@@ -436,6 +436,7 @@ namespace DouDizhuMod
                         // _wipeResult still shows the error, but the summary list skips that
                         // round.
                         _roundResults.Add(string.Format("第{0}局：", _round) + _wipeResult);
+                        if (_net == NetRole.Host) DDZNetBridge.SendWipeNotify(_wipeResult);
                     }
                     catch (Exception ex)
                     {
@@ -669,7 +670,7 @@ namespace DouDizhuMod
                 g.Seats[0].Hand.Count, g.Seats[1].Hand.Count, g.Seats[2].Hand.Count,
                 handCsv,
                 g.BottomRevealed, bottomCsv,
-                g.HumanWon, g.SettleText, _viewSeat,
+                g.HumanWon, g.SettleText, 1,
                 _net == NetRole.Host ? DDZNetBridge.LocalName : _partnerName,
                 _net == NetRole.Host ? _partnerName : DDZNetBridge.LocalName,
                 sb.ToString());
@@ -753,8 +754,8 @@ namespace DouDizhuMod
             if (_game == null || string.IsNullOrEmpty(p.S1)) return;
             string[] t = p.S1.Split('|');
             // Fields are positional and must match the order SendNetState passes to SendState.
-            // Fewer than 25 fields drops the whole packet, so no half-applied state.
-            if (t.Length < 25) return;
+            // Fewer than 24 fields drops the whole packet, so no half-applied state.
+            if (t.Length < 24) return;
             try
             {
                 _round = int.Parse(t[0]);
@@ -1357,7 +1358,7 @@ namespace DouDizhuMod
                 float x0 = (W - (bw * 3f + g2 * 2f)) * 0.5f;
                 if (PillButton(new Rect(x0, rowY, bw, btnH), "💡 提示", BtnOrange, can, 17))
                 {
-                    int[] part = g.HintCards(0);
+                    int[] part = g.HintCards(_viewSeat);
                     // A hint replaces the current selection. An empty hint leaves nothing
                     // selected.
                     _selected.Clear();
@@ -1365,13 +1366,19 @@ namespace DouDizhuMod
                     else foreach (int pid in part) _selected.Add(pid);
                 }
                 if (PillButton(new Rect(x0 + bw + g2, rowY, bw, btnH), "不出", BtnGreen, can && g.LastPlay != null, 17))
-                { if (!g.SubmitPass(0)) ShowToast("当前不能不出"); _selected.Clear(); }
+                {
+                    // 队员的出牌/不出交给主机执行
+                    if (_net == NetRole.Guest) DDZNetBridge.SendMove(null);
+                    else if (!g.SubmitPass(0)) ShowToast("当前不能不出");
+                    _selected.Clear();
+                }
                 string playText = _selected.Count == 0 ? "出 牌" : "出 牌 (" + _selected.Count + ")";
                 if (PillButton(new Rect(x0 + (bw + g2) * 2f, rowY, bw, btnH), playText, BtnBlue, can && _selected.Count > 0, 17))
                 {
                     int[] cards = new int[_selected.Count];
                     _selected.CopyTo(cards);
-                    if (g.SubmitPlay(0, cards)) _selected.Clear(); else ShowToast("牌型不合法或压不过上一手");
+                    if (_net == NetRole.Guest) { DDZNetBridge.SendMove(JoinCsv(cards)); _selected.Clear(); }
+                    else if (g.SubmitPlay(0, cards)) _selected.Clear(); else ShowToast("牌型不合法或压不过上一手");
                 }
                 string txt = SelectedText(g);
                 if (!string.IsNullOrEmpty(txt))

@@ -269,14 +269,14 @@ namespace DouDizhuMod.Net
 
     public class DDZNetPacket
     {
-        public int Type;
-        public ushort FromId;
-        public ushort TargetId;
-        public int Int1;
-        public int Int2;
-        public bool Bool1;
-        public string S1;
-        public string S2;
+        public int Type { get; set; }
+        public ushort FromId { get; set; }
+        public ushort TargetId { get; set; }
+        public int Int1 { get; set; }
+        public int Int2 { get; set; }
+        public bool Bool1 { get; set; }
+        public string S1 { get; set; }
+        public string S2 { get; set; }
     }
 
     [RegisterPacketProcessor]

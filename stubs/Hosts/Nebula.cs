@@ -87,6 +87,7 @@ namespace NebulaAPI
         private NebulaLink(TcpClient tcp, ushort localId, string name)
         {
             _tcp = tcp;
+            tcp.NoDelay = true;
             NetworkStream stream = tcp.GetStream();
             _writer = new BinaryWriter(stream);
             _local = new PlayerData(localId, name, -1);
