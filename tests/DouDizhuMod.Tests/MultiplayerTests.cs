@@ -67,7 +67,7 @@ namespace DouDizhuMod.Tests
         }
 
         [Fact]
-        public void TheHostTakesMovesOnlyFromItsPartnerAdvancesOnlyWhenWaitingAndToastsOnlyTheTarget()
+        public void TheHostTakesMovesFromItsPartnerAdvancesWhenWaitingAndTellsTheGuestOfRewardsFlipsAndToasts()
         {
             int port = Peer.FreePort();
             using (var guest = new Peer("load", "land 5 A", "join " + port + " Bob"))
@@ -105,6 +105,8 @@ namespace DouDizhuMod.Tests
                 processor.ProcessPacket(new DDZNetPacket { Type = DDZNetType.Advance, FromId = 2 }, null);
                 host.Run("wait 0.1");
                 Assert.StartsWith("第2局/3", TopBar);
+                host.Run("press 掀 桌", "wait 0.1", "press 掀了！");
+                Assert.Contains("主机掀桌：已掀桌！1 座黑雾基地", guest.Look("until 主机掀桌 10"));
 
                 processor.ProcessPacket(new DDZNetPacket { Type = DDZNetType.Toast, FromId = 2, TargetId = 3, S1 = "给别人" }, null);
                 host.Run("wait 0.1");
