@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum KeyCode { None = 0, P = 112, LeftAlt = 308 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleCenter }
     public enum FontStyle { Normal, Bold }
     public enum FilterMode { Point, Bilinear }
     public enum TextureFormat { RGBA32 = 4 }
@@ -122,13 +122,11 @@ namespace UnityEngine
         /// <summary>Every GameObject made and not yet destroyed.</summary>
         public static readonly List<GameObject> Live = new List<GameObject>();
         public readonly string name;
-        public readonly List<Component> Components = new List<Component>();
         public GameObject(string name) { this.name = name; Live.Add(this); }
         public T AddComponent<T>() where T : Component, new()
         {
             T c = new T();
             c.gameObject = this;
-            Components.Add(c);
             return c;
         }
     }
