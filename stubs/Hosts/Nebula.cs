@@ -22,6 +22,7 @@ namespace NebulaAPI
     public static class NebulaModAPI
     {
         private static readonly Dictionary<string, object> Processors = new Dictionary<string, object>();
+        private static readonly Dictionary<string, Type> PacketTypes = new Dictionary<string, Type>();
 
         public static bool NebulaIsInstalled { get { return true; } }
         public static bool IsMultiplayerActive { get { return MultiplayerSession != null; } }
@@ -39,7 +40,11 @@ namespace NebulaAPI
                 if (t.IsAbstract || t.GetCustomAttribute<RegisterPacketProcessorAttribute>() == null) continue;
                 for (Type b = t.BaseType; b != null; b = b.BaseType)
                     if (b.IsGenericType && b.GetGenericTypeDefinition() == typeof(BasePacketProcessor<>))
-                        Processors[b.GetGenericArguments()[0].FullName] = Activator.CreateInstance(t);
+                    {
+                        Type packet = b.GetGenericArguments()[0];
+                        Processors[packet.FullName] = Activator.CreateInstance(t);
+                        PacketTypes[packet.FullName] = packet;
+                    }
             }
         }
 
@@ -48,7 +53,7 @@ namespace NebulaAPI
         internal static void RaiseStarted() { var a = OnMultiplayerGameStarted; if (a != null) a(); }
 
         /// <summary>Hands a packet to the processor registered for its type, as the mod's network does.</summary>
-        public static void Process(object packet, INebulaConnection conn)
+        internal static void Process(object packet, INebulaConnection conn)
         {
             object proc;
             if (!Processors.TryGetValue(packet.GetType().FullName, out proc)) return;
@@ -57,12 +62,8 @@ namespace NebulaAPI
 
         internal static Type PacketType(string fullName)
         {
-            object proc;
-            if (!Processors.TryGetValue(fullName, out proc)) return null;
-            for (Type b = proc.GetType().BaseType; b != null; b = b.BaseType)
-                if (b.IsGenericType && b.GetGenericTypeDefinition() == typeof(BasePacketProcessor<>))
-                    return b.GetGenericArguments()[0];
-            return null;
+            Type t;
+            return PacketTypes.TryGetValue(fullName, out t) ? t : null;
         }
     }
 
