@@ -414,9 +414,9 @@ namespace DouDizhuMod
             // overwrites.
             if (_net != NetRole.Guest && _game != null && _game.Phase != Phase.Settled)
                 _game.Tick(dt);
-            // Settlement runs once per round. StartRound clears _settleHandled, and the guest path
-            // sets it so this block never runs the host rewards there.
-            if (_game != null && _game.Phase == Phase.Settled && !_settleHandled)
+            // Settlement runs once per round, and never on a guest: the host runs the rewards and
+            // tells it through WipeNotify, and a guest's loss runs its own countdown below.
+            if (_net != NetRole.Guest && _game != null && _game.Phase == Phase.Settled && !_settleHandled)
             {
                 _settleHandled = true;
                 if (_game.HumanWon)
@@ -480,7 +480,7 @@ namespace DouDizhuMod
                 }
             }
             // 清空后的巡检清剿：连续 3 次巡检都无新增目标才停
-            if (_sweeping && _deathCountdown <= 0f && (_awaitNextRound || _round == 3))
+            if (_net != NetRole.Guest && _sweeping && _deathCountdown <= 0f && (_awaitNextRound || _round == 3))
             {
                 _sweepTimer -= dt;
                 if (_sweepTimer <= 0f)

@@ -67,10 +67,10 @@ namespace DouDizhuMod.Tests
         }
 
         [Fact]
-        public void TheHostTakesMovesFromItsPartnerAdvancesWhenWaitingAndTellsTheGuestOfRewardsFlipsAndToasts()
+        public void TheHostTakesMovesFromItsPartnerAdvancesWhenWaitingAndTellsTheGuestOfRewardsFlipsToastsAndLosses()
         {
             int port = Peer.FreePort();
-            using (var guest = new Peer("load", "land 5 A", "join " + port + " Bob"))
+            using (var guest = new Peer("load", "land 5 A", "fog 3 2 1 2 1", "join " + port + " Bob"))
             {
                 Table host = Host(port, "AiThinkSeconds = 3");
                 host.Run("key alt+p");
@@ -99,6 +99,9 @@ namespace DouDizhuMod.Tests
                 host.Run("wait 0.1", "press 💡", "press 出 牌", "wait 0.1");
                 Assert.True(Shows("第 1 局  胜 利"));
                 Assert.Contains("主机执行胜利奖励：已清除 3/3 座建筑", guest.Look("until 主机执行胜利奖励 10"));
+                string afterWin = guest.Look("wait 1.5");
+                Assert.Contains("buildings=3", afterWin);
+                Assert.DoesNotContain("威胁度守卫", afterWin);
                 processor.ProcessPacket(new DDZNetPacket { Type = DDZNetType.Advance, FromId = 3 }, null);
                 host.Run("wait 0.1");
                 Assert.True(Shows("第 1 局  胜 利"));
@@ -115,6 +118,16 @@ namespace DouDizhuMod.Tests
                 Assert.Contains("只给 Bob", guest.Look("until 只给 Bob 10"));
                 DDZNetBridge.SendToast("给别人", 3);
                 Assert.DoesNotContain("给别人", guest.Look("wait 1"));
+
+                int aiLast = host.Game.Seats[2].Hand[0];
+                host.Game.Seats[2].Hand.Clear(); host.Game.Seats[2].Hand.Add(aiLast);
+                host.Game.LastPlay = null; host.Game.CurrentSeat = 2;
+                Assert.True(host.Game.SubmitPlay(2, new[] { aiLast }));
+                host.Run("wait 0.1");
+                Assert.True(Shows("你 输 了"));
+                string lost = guest.Look("wait 6");
+                Assert.DoesNotContain("联机·队员", lost);
+                Assert.Contains("mech: dead", lost);
             }
         }
     }
