@@ -92,7 +92,7 @@ namespace DouDizhuMod.Tests
             Assert.True(Labels.Count(l => l.Rect.y > 260 && l.Rect.y < 340 && l.Rect.width <= 52) >= 3);
             Assert.True(Shows("成为地主") && Shows("底牌 "));
         }
-    
+
         [Fact]
         public void Job06_SelectedCardsAreNamedIllegalPlaysRefusedAndHintsPlayed()
         {
