@@ -121,7 +121,7 @@ namespace DouDizhuMod
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { LogErrorOnce(ex, "左Alt+P"); }
         }
 
         void OnGUI()

@@ -31,6 +31,7 @@ namespace DouDizhuMod
         private int _sweepQuiet;
         private float _toastUntil;
         private float _stakeCacheUntil;
+        private int _stakeCacheRound;
         private GameObject _blockPanel;
         private Font _font;
         private bool _ready;
@@ -311,8 +312,9 @@ namespace DouDizhuMod
         private string RoundStakeText(int round)
         {
             // The stake text costs several dark fog counts, so it is rebuilt at most once a second
-            // while drawing.
-            if (Time.realtimeSinceStartup < _stakeCacheUntil && !string.IsNullOrEmpty(_stakeCache)) return _stakeCache;
+            // while drawing the same round.
+            if (round == _stakeCacheRound && Time.realtimeSinceStartup < _stakeCacheUntil && !string.IsNullOrEmpty(_stakeCache)) return _stakeCache;
+            _stakeCacheRound = round;
             _stakeCache = BuildRoundStake(round);
             _stakeCacheUntil = Time.realtimeSinceStartup + 1f;
             return _stakeCache;
@@ -357,6 +359,7 @@ namespace DouDizhuMod
         public void ForceCloseNoPause()
         {
             _open = false;
+            _deathCountdown = -1f; _guestDeathCountdown = -1f;
             RestoreGui();
         }
 
@@ -402,11 +405,12 @@ namespace DouDizhuMod
 
         public void Tick(float dt)
         {
-            if (!_open) return;
+            // A death countdown keeps running after the window is closed.
+            if (!_open && _deathCountdown <= 0f && _guestDeathCountdown <= 0f) return;
             try
             {
-                // If the save is unloaded while the window is open, the window closes before
-                // anything reads game data.
+                // If the save is unloaded while the window is open or a countdown runs, the window
+                // closes and the countdown ends before anything reads game data.
                 if (GameMain.data == null) { ForceCloseNoPause(); return; }
             }
             catch (Exception) { }
@@ -1552,6 +1556,7 @@ namespace DouDizhuMod
                 {
                     // Giving up skips the rest of the countdown. On the host this path sends no
                     // defeat packet.
+                    _deathCountdown = -1f; _guestDeathCountdown = -1f;
                     Close();
                     DarkFogBridge.KillPlayer();
                 }

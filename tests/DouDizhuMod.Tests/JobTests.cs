@@ -173,6 +173,14 @@ namespace DouDizhuMod.Tests
             t.Run("press 立即受死", "wait 0.1");
             Assert.False(Shows("阶段"));
             Assert.False(GameMain.mainPlayer.isAlive);
+
+            // Closing the window does not stop the countdown.
+            t = Until(false, () => Landed(config: "AiThinkSeconds = 0.1\nDeathCountdownSeconds = 2"));
+            t.Run("press ✕", "wait 0.1");
+            Assert.False(Shows("阶段"));
+            Assert.True(GameMain.mainPlayer.isAlive);
+            t.Run("wait 2.1");
+            Assert.False(GameMain.mainPlayer.isAlive);
         }
 
         [Fact]
