@@ -359,7 +359,8 @@ namespace DouDizhuMod
         public void ForceCloseNoPause()
         {
             _open = false;
-            _deathCountdown = -1f; _guestDeathCountdown = -1f;
+            _deathCountdown = -1f;
+            _guestDeathCountdown = -1f;
             RestoreGui();
         }
 
@@ -1556,7 +1557,8 @@ namespace DouDizhuMod
                 {
                     // Giving up skips the rest of the countdown. On the host this path sends no
                     // defeat packet.
-                    _deathCountdown = -1f; _guestDeathCountdown = -1f;
+                    _deathCountdown = -1f;
+                    _guestDeathCountdown = -1f;
                     Close();
                     DarkFogBridge.KillPlayer();
                 }
