@@ -474,8 +474,8 @@ namespace DouDizhuMod
                 _deathCountdown -= dt;
                 if (_deathCountdown <= 0f)
                 {
-                    // The host tells the guest about the defeat before closing. Packet type 5 then
-                    // starts the guest's own countdown.
+                    // The host tells the guest about the defeat before closing. The Defeat packet
+                    // then starts the guest's own countdown.
                     if (_net == NetRole.Host)
                     {
                         try { DDZNetBridge.SendDefeat(); } catch (Exception) { }
@@ -555,7 +555,7 @@ namespace DouDizhuMod
                 }
             }
             // The guest reacts to a settled loss seen in the host's state. _guestDeathStarted
-            // makes sure this and packet type 5 start only one countdown.
+            // makes sure this and the Defeat packet start only one countdown.
             if (_net == NetRole.Guest && _game != null && _game.Phase == Phase.Settled && !_game.HumanWon && !_guestDeathStarted)
             {
                 _guestDeathStarted = true;
@@ -691,19 +691,19 @@ namespace DouDizhuMod
                 if (p.FromId == DDZNetBridge.LocalId) return;
                 switch (p.Type)
                 {
-                    case 1:
+                    case DDZNetType.Hello:
                         DDZNetBridge.MarkModded(p.FromId);
                         break;
-                    case 2:
+                    case DDZNetType.Start:
                         // An invite is accepted only when addressed to this client and no window
                         // is open. An open game is never replaced.
                         if (p.TargetId == DDZNetBridge.LocalId && !_open)
                             BeginNetGame(NetRole.Guest, p.FromId, p.S1 ?? "主机");
                         break;
-                    case 3:
+                    case DDZNetType.State:
                         if (_net == NetRole.Guest && _open) ApplyState(p);
                         break;
-                    case 4:
+                    case DDZNetType.Move:
                         // Moves are accepted only from the partner chosen at invite time and
                         // always apply to seat 1.
                         if (_net == NetRole.Host && _open && p.FromId == _partnerId && _game != null)
@@ -722,7 +722,7 @@ namespace DouDizhuMod
                             }
                         }
                         break;
-                    case 5:
+                    case DDZNetType.Defeat:
                         if (_net == NetRole.Guest && _open && !_guestDeathStarted)
                         {
                             _guestDeathStarted = true;
@@ -730,20 +730,20 @@ namespace DouDizhuMod
                             _guestDeathCountdown = Mathf.Max(1f, _plugin.CfgDeathCountdown.Value);
                         }
                         break;
-                    case 6:
+                    case DDZNetType.WipeNotify:
                         if (_net == NetRole.Guest && _open) ShowToast("主机执行胜利奖励：" + p.S1);
                         break;
-                    case 7:
+                    case DDZNetType.Advance:
                         // A guest can move the game forward only while the host is waiting after a
                         // round win. Repeated requests after that are ignored.
                         if (_net == NetRole.Host && _open && p.FromId == _partnerId && _awaitNextRound)
                             StartRound(_round + 1);
                         break;
-                    case 8:
+                    case DDZNetType.Toast:
                         // TargetId 0 means a message for everyone.
-                        if ((p.TargetId == 0 || p.TargetId == DDZNetBridge.LocalId)) ShowToast(p.S1);
+                        if (p.TargetId == 0 || p.TargetId == DDZNetBridge.LocalId) ShowToast(p.S1);
                         break;
-                    case 9:
+                    case DDZNetType.FlipNotify:
                         if (_net == NetRole.Guest && _open) ShowToast("主机掀桌：" + p.S1);
                         break;
                 }

@@ -207,12 +207,12 @@ namespace DouDizhuMod.Net
         public static void SendHello()
         {
             // Hello carries the sender's planet in Int1 and its name in S1.
-            Send(New((int)DDZNetType.Hello, 0, LocalPlanetId, 0, false, LocalName, null));
+            Send(New(DDZNetType.Hello, 0, LocalPlanetId, 0, false, LocalName, null));
         }
         public static void SendStart(ushort guestId, int seed)
         {
             // The seed travels in Int1 and the host's name in S1.
-            Send(New((int)DDZNetType.Start, guestId, seed, 0, false, LocalName, null));
+            Send(New(DDZNetType.Start, guestId, seed, 0, false, LocalName, null));
         }
         // 联机广播：主机 → 对方，携带完整对局状态
         public static void SendState(int round, bool awaitNext, bool sweeping,
@@ -237,33 +237,33 @@ namespace DouDizhuMod.Net
                 humanWon ? "1":"0", (settleText ?? "").Replace("|", "/"), viewSeat.ToString(),
                 hostName ?? "", guestName ?? "" });
             // logTail goes in S2, outside the '|'-joined meta string.
-            Send(New((int)DDZNetType.State, (ushort)0, 0, 0, false, meta, logTail));
+            Send(New(DDZNetType.State, 0, 0, 0, false, meta, logTail));
         }
 
         public static void SendMove(string cardsCsv)
         {
             // A null card list is sent as "PASS".
-            Send(New((int)DDZNetType.Move, (ushort)0, 0, 0, false, cardsCsv ?? "PASS", null));
+            Send(New(DDZNetType.Move, 0, 0, 0, false, cardsCsv ?? "PASS", null));
         }
         public static void SendAdvance()
         {
-            Send(New((int)DDZNetType.Advance, (ushort)0, 0, 0, false, null, null));
+            Send(New(DDZNetType.Advance, 0, 0, 0, false, null, null));
         }
         public static void SendDefeat()
         {
-            Send(New((int)DDZNetType.Defeat, (ushort)0, 0, 0, true, null, null));
+            Send(New(DDZNetType.Defeat, 0, 0, 0, true, null, null));
         }
         public static void SendWipeNotify(string summary)
         {
-            Send(New((int)DDZNetType.WipeNotify, (ushort)0, 0, 0, false, summary, null));
+            Send(New(DDZNetType.WipeNotify, 0, 0, 0, false, summary, null));
         }
         public static void SendFlipNotify(string summary)
         {
-            Send(New((int)DDZNetType.FlipNotify, (ushort)0, 0, 0, false, summary, null));
+            Send(New(DDZNetType.FlipNotify, 0, 0, 0, false, summary, null));
         }
         public static void SendToast(string text, ushort target = 0)
         {
-            Send(New((int)DDZNetType.Toast, target, 0, 0, false, text, null));
+            Send(New(DDZNetType.Toast, target, 0, 0, false, text, null));
         }
     }
 
