@@ -35,7 +35,7 @@ namespace DouDizhuMod.Engine
             foreach (int c in list)
             {
                 // Any id outside 0 to 53 rejects the whole set.
-                if (c < 0 || c > 53) return null;
+                if (c < 0 || c > DDZCards.BJOKER_ID) return null;
                 cnt[DDZCards.RankOf(c)]++;
             }
 

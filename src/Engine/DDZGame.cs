@@ -221,7 +221,7 @@ namespace DouDizhuMod.Engine
             var hand = Seats[seat].Hand;
             foreach (int c in cards)
             {
-                if (c < 0 || c > 53) return false;
+                if (c < 0 || c > DDZCards.BJOKER_ID) return false;
                 if (!hand.Contains(c)) return false;
             }
             Combo combo = Combo.Parse(cards);
@@ -331,7 +331,7 @@ namespace DouDizhuMod.Engine
                         }
                 for (int r = 3; r <= 15; r++) if (cnt[r] >= 4) plays.Add(Slice(rep[r], 4));
                 // The rocket is always the two ids 52 and 53.
-                if (cnt[16] >= 1 && cnt[17] >= 1) plays.Add(new[] { 52, 53 });
+                if (cnt[16] >= 1 && cnt[17] >= 1) plays.Add(new[] { DDZCards.SJOKER_ID, DDZCards.BJOKER_ID });
                 return plays;
             }
             // A reply must keep the type and have a higher MainRank. Runs and planes must also
@@ -398,7 +398,7 @@ namespace DouDizhuMod.Engine
             if (lp.Type != ComboType.Rocket)
             {
                 if (lp.Type != ComboType.Bomb) for (int r = 3; r <= 15; r++) if (cnt[r] >= 4) plays.Add(Slice(rep[r], 4));
-                if (cnt[16] >= 1 && cnt[17] >= 1) plays.Add(new[] { 52, 53 });
+                if (cnt[16] >= 1 && cnt[17] >= 1) plays.Add(new[] { DDZCards.SJOKER_ID, DDZCards.BJOKER_ID });
             }
             return plays;
         }
