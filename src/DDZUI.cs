@@ -133,9 +133,9 @@ namespace DouDizhuMod
                 }
                 // The game can open if there is ground dark fog on this planet or relays in this
                 // star. Either one is enough.
-                int cluster = DarkFogBridge.CountGroundDarkFog(planet.factory);
+                int groundDarkFog = DarkFogBridge.CountGroundDarkFog(planet.factory);
                 int relays = DarkFogBridge.CountRelays(GameMain.data != null ? GameMain.data.localStar : null);
-                if (cluster <= 0 && relays <= 0)
+                if (groundDarkFog <= 0 && relays <= 0)
                 {
                     why = "本星球与附近星域都没有黑雾，无处对局";
                     return false;
@@ -168,18 +168,18 @@ namespace DouDizhuMod
                 ShowToast(why);
                 return;
             }
-            bool hadPlayers = false;
+            bool asNetHost = false;
             List<KeyValuePair<ushort, string>> players = null;
             try
             {
                 if (DDZNetBridge.NetActive && DDZNetBridge.IsHost)
                 {
                     players = DDZNetBridge.SamePlanetModdedPlayers();
-                    hadPlayers = true;
+                    asNetHost = true;
                 }
             }
             catch (Exception) { }
-            if (hadPlayers && players != null && players.Count > 0)
+            if (asNetHost && players != null && players.Count > 0)
             {
                 // One partner is picked at random from the modded players on this planet.
                 // Random.Range with int bounds excludes the upper bound, so the value sent is 1 to
@@ -201,7 +201,7 @@ namespace DouDizhuMod
                 // shown only when networking is active as host.
                 if (invited) return;
             }
-            if (hadPlayers) ShowToast("本星球没有其他斗地主玩家，按单机对局处理");
+            if (asNetHost) ShowToast("本星球没有其他斗地主玩家，按单机对局处理");
             StartSinglePlayer();
         }
 
@@ -632,9 +632,9 @@ namespace DouDizhuMod
                 g.LandlordSeat.ToString(),
                 g.LastPlaySeat.ToString(),
                 g.LastPlay != null ? ((int)g.LastPlay.Type).ToString() : "-",
-                Seats012(g, 0).ToString(),
-                Seats012(g, 1).ToString(),
-                Seats012(g, 2).ToString(),
+                SeatHandCount(g, 0).ToString(),
+                SeatHandCount(g, 1).ToString(),
+                SeatHandCount(g, 2).ToString(),
                 _round.ToString(),
                 _awaitNextRound?"1":"0",
                 _sweeping?"1":"0",
@@ -643,7 +643,7 @@ namespace DouDizhuMod
                 g.SettleText ?? ""
             });
         }
-        private int Seats012(DDZGame g, int i) { return g.Seats[i].Hand.Count; }
+        private int SeatHandCount(DDZGame g, int i) { return g.Seats[i].Hand.Count; }
 
         private void SendNetState(DDZGame g)
         {
@@ -1087,15 +1087,15 @@ namespace DouDizhuMod
             // the left and seat 2 on the right. For the guest (seat 1), seat 2 is on the left and
             // seat 0 on the right.
             int me = _viewSeat;                  // 本地真人座位（主机0/队员1）
-            int partner = (me + 1) % 3;          // 下家
-            int ai2 = (me + 2) % 3;              // 上家
-            DrawAiSeat(g, partner, new Vector2(92f, 176f));
-            DrawAiSeat(g, ai2, new Vector2(W - 92f, 176f));
+            int nextSeat = (me + 1) % 3;         // 下家
+            int prevSeat = (me + 2) % 3;         // 上家
+            DrawAiSeat(g, nextSeat, new Vector2(92f, 176f));
+            DrawAiSeat(g, prevSeat, new Vector2(W - 92f, 176f));
 
             if (g.Phase != Phase.Bidding)
             {
-                DrawTableZone(g, partner, new Rect(196f, 236f, 330f, 158f));
-                DrawTableZone(g, ai2, new Rect(W - 196f - 330f, 236f, 330f, 158f));
+                DrawTableZone(g, nextSeat, new Rect(196f, 236f, 330f, 158f));
+                DrawTableZone(g, prevSeat, new Rect(W - 196f - 330f, 236f, 330f, 158f));
                 DrawTableZone(g, me, new Rect((W - 330f) * 0.5f, 388f, 330f, 100f));
             }
             else
@@ -1346,31 +1346,31 @@ namespace DouDizhuMod
             bool can = g.HumanCanAct;
             if (g.Phase == Phase.Bidding)
             {
-                float bw = 104f, g2 = 14f;
-                float x0 = (W - (bw * 4f + g2 * 3f)) * 0.5f;
+                float bw = 104f, gap = 14f;
+                float x0 = (W - (bw * 4f + gap * 3f)) * 0.5f;
                 if (PillButton(new Rect(x0, rowY, bw, btnH), "不叫", BtnGray, can, 17)) { if (!g.SubmitBid(0, 0)) ShowToast("无法不叫"); }
                 for (int i = 1; i <= 3; i++)
                 {
                     // Only bids above the current highest score are offered. "Pass" stays
                     // available.
                     bool en = can && i > g.BidScore;
-                    if (PillButton(new Rect(x0 + i * (bw + g2), rowY, bw, btnH), i + " 分", BtnBlue, en, 17)) { if (!g.SubmitBid(0, i)) ShowToast("叫分无效"); }
+                    if (PillButton(new Rect(x0 + i * (bw + gap), rowY, bw, btnH), i + " 分", BtnBlue, en, 17)) { if (!g.SubmitBid(0, i)) ShowToast("叫分无效"); }
                 }
             }
             else
             {
-                float bw = 118f, g2 = 18f;
-                float x0 = (W - (bw * 3f + g2 * 2f)) * 0.5f;
+                float bw = 118f, gap = 18f;
+                float x0 = (W - (bw * 3f + gap * 2f)) * 0.5f;
                 if (PillButton(new Rect(x0, rowY, bw, btnH), "💡 提示", BtnOrange, can, 17))
                 {
-                    int[] part = g.HintCards(_viewSeat);
+                    int[] hint = g.HintCards(_viewSeat);
                     // A hint replaces the current selection. An empty hint leaves nothing
                     // selected.
                     _selected.Clear();
-                    if (part == null || part.Length == 0) ShowToast("没有能压住的牌，建议不出");
-                    else foreach (int pid in part) _selected.Add(pid);
+                    if (hint == null || hint.Length == 0) ShowToast("没有能压住的牌，建议不出");
+                    else foreach (int id in hint) _selected.Add(id);
                 }
-                if (PillButton(new Rect(x0 + bw + g2, rowY, bw, btnH), "不出", BtnGreen, can && g.LastPlay != null, 17))
+                if (PillButton(new Rect(x0 + bw + gap, rowY, bw, btnH), "不出", BtnGreen, can && g.LastPlay != null, 17))
                 {
                     // 队员的出牌/不出交给主机执行
                     if (_net == NetRole.Guest) DDZNetBridge.SendMove(null);
@@ -1378,7 +1378,7 @@ namespace DouDizhuMod
                     _selected.Clear();
                 }
                 string playText = _selected.Count == 0 ? "出 牌" : "出 牌 (" + _selected.Count + ")";
-                if (PillButton(new Rect(x0 + (bw + g2) * 2f, rowY, bw, btnH), playText, BtnBlue, can && _selected.Count > 0, 17))
+                if (PillButton(new Rect(x0 + (bw + gap) * 2f, rowY, bw, btnH), playText, BtnBlue, can && _selected.Count > 0, 17))
                 {
                     int[] cards = new int[_selected.Count];
                     _selected.CopyTo(cards);

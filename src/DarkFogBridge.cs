@@ -534,7 +534,7 @@ namespace DouDizhuMod
             // 掀桌：解除威胁度钳制，允许按「威胁 100%」按钮拉满。
             if (guard != null) guard.UnpinSpaceThreat();
 
-            int babe = 0, skel = 0;
+            int baseCount = 0, hiveCount = 0;
             if (factory != null && factory.enemySystem != null
                 && factory.enemySystem.bases != null)
             {
@@ -555,7 +555,7 @@ namespace DouDizhuMod
                         ev.threatshr = ev.maxThreat;
                         b.evolve = ev;
                     }
-                    babe++;
+                    baseCount++;
                     try { b.UnderAttack(); } catch (Exception) { }
                 }
             }
@@ -575,12 +575,12 @@ namespace DouDizhuMod
                         ev.threatshr = ev.maxThreat;
                         h.evolve = ev;
                     }
-                    skel++;
+                    hiveCount++;
                     try { h.UnderAttack(); } catch (Exception) { }
                 }
             }
 
-            string r = babe.ToString() + " 座黑雾基地、 " + skel.ToString() + " 个黑雾巢穴";
+            string r = baseCount + " 座黑雾基地、 " + hiveCount + " 个黑雾巢穴";
             DouDizhuPlugin.Log.LogInfo("[掀桌] 威胁度拉满 100%：" + r);
             return r;
         }

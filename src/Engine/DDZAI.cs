@@ -24,10 +24,10 @@ namespace DouDizhuMod.Engine
             s += c[15] * 1.5;             // 二
             for (int r = 3; r <= 15; r++)
                 if (c[r] >= 4) s += 2;    // 炸弹
-            int cardsByRank = 0;
+            int distinctRanks = 0;
             for (int r = 3; r <= 14; r++)
-                if (c[r] > 0) cardsByRank++;
-            if (cardsByRank >= 5) s += 1; // 牌型丰富
+                if (c[r] > 0) distinctRanks++;
+            if (distinctRanks >= 5) s += 1; // 牌型丰富
             s += Rand.NextDouble() * 1.5; // 随机扰动
             // Thresholds are 9, 7 and 4. Example: big joker (3) + two 2s (3) + at least five
             // distinct ranks (1) = 7, which bids 2 unless noise pushes it to 9 or more.

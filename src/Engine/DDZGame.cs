@@ -326,8 +326,8 @@ namespace DouDizhuMod.Engine
                             int[] trips = TakeRun(rep, start, l, 3);
                             plays.Add(trips);
                             int[] excl = RankRange(start, l);
-                            var as_ = LowestSingles(hand, excl, l); if (as_ != null) plays.Add(Combine(trips, as_));
-                            var ap_ = LowestPairs(hand, excl, l); if (ap_ != null) plays.Add(Combine(trips, ap_));
+                            var wingSingles = LowestSingles(hand, excl, l); if (wingSingles != null) plays.Add(Combine(trips, wingSingles));
+                            var wingPairs = LowestPairs(hand, excl, l); if (wingPairs != null) plays.Add(Combine(trips, wingPairs));
                         }
                 for (int r = 3; r <= 15; r++) if (cnt[r] >= 4) plays.Add(Slice(rep[r], 4));
                 // The rocket is always the two ids 52 and 53.
