@@ -782,8 +782,7 @@ namespace DouDizhuMod
                 List<int> myHand = ParseCsv(t[16]);
                 _game.BottomRevealed = (t[17] == "1");
                 List<int> bottom = ParseCsv(t[18]);
-                bool humanWon = (t[19] == "1");
-                _game.HumanWon = humanWon;
+                _game.HumanWon = (t[19] == "1");
                 _game.SettleText = t[20];
                 _viewSeat = int.Parse(t[21]);
                 if (bottom.Count == 3) _game.BottomCards = bottom.ToArray();

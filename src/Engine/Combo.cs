@@ -71,9 +71,7 @@ namespace DouDizhuMod.Engine
                     int tri = RankWithCount(cnt, 3);
                     if (tri > 0 && RankWithCount(cnt, 2) > 0)
                         return Make(ComboType.TripleTwo, tri, 1, list);
-                    Combo st = TryStraight(cnt, n, list);
-                    if (st != null) return st;
-                    return null;
+                    return TryStraight(cnt, n, list);
                 }
                 default:
                 {
@@ -83,9 +81,7 @@ namespace DouDizhuMod.Engine
                     if (pst != null) return pst;
                     Combo ft = TryFourTwo(cnt, n, list);
                     if (ft != null) return ft;
-                    Combo pl = TryPlane(cnt, n, list);
-                    if (pl != null) return pl;
-                    return null;
+                    return TryPlane(cnt, n, list);
                 }
             }
         }
