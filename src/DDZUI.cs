@@ -432,7 +432,7 @@ namespace DouDizhuMod
                     try
                     {
                         if (_round == 1)
-                            _wipeResult = DarkFogBridge.WipeGroundDarkFog(factory, _plugin.Guard);
+                            _wipeResult = DarkFogBridge.WipeGroundBuildings(factory, _plugin.Guard);
                         else if (_round == 2)
                             _wipeResult = DarkFogBridge.WipeGroundUnits(factory, _plugin.Guard);
                         else
@@ -534,7 +534,7 @@ namespace DouDizhuMod
                             // 地面黑雾建筑：若仍有目标则再清一波
                             if (DarkFogBridge.CountGroundBuildings(facSw) > 0)
                             {
-                                _wipeResult = DarkFogBridge.WipeGroundDarkFog(facSw, _plugin.Guard);
+                                _wipeResult = DarkFogBridge.WipeGroundBuildings(facSw, _plugin.Guard);
                                 _sweepQuiet = 0;
                                 if (_game != null && _game.Log != null) _game.Log.Add("巡检补刀：" + _wipeResult);
                             }

@@ -251,7 +251,7 @@ namespace DouDizhuMod
             return n;
         }
 
-        public static string WipeGroundDarkFog(PlanetFactory factory, ThreatGuard guard)
+        public static string WipeGroundBuildings(PlanetFactory factory, ThreatGuard guard)
         {
             if (factory == null || factory.enemyPool == null) return "工厂未加载";
             if (GameMain.data == null) return "存档未加载";

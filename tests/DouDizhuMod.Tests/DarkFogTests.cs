@@ -19,7 +19,7 @@ namespace DouDizhuMod.Tests
             Assert.Equal(2, DarkFogBridge.CountRelays(star1));
             Assert.Equal(6, DarkFogBridge.CountRelays(null));
 
-            Assert.Contains("已清除 3/3 座建筑", DarkFogBridge.WipeGroundDarkFog(Factory, null));
+            Assert.Contains("已清除 3/3 座建筑", DarkFogBridge.WipeGroundBuildings(Factory, null));
             Assert.Equal(0, DarkFogBridge.CountGroundBuildings(Factory));
             Assert.Equal(2, DarkFogBridge.CountGroundUnits(Factory));
 
@@ -40,7 +40,7 @@ namespace DouDizhuMod.Tests
             int hiveBefore = Hive(1).evolve.threat, baseBefore = Base.evolve.threat;
             guard.SnapshotAll(Factory);
             DarkFogBridge.WipeRelays(GameMain.data.localStar, null);
-            DarkFogBridge.WipeGroundDarkFog(Factory, null);
+            DarkFogBridge.WipeGroundBuildings(Factory, null);
             Assert.True(Base.evolve.threat > baseBefore);
             guard.BeginGuard();
             Assert.Equal(baseBefore, Base.evolve.threat);
